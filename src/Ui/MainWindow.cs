@@ -15,6 +15,7 @@ using TeldaLio.I18nNs;
 using TeldaLio.Model;
 using TeldaLio.Net;
 using TeldaLio.Ui.Views;
+using Line = TeldaLio.Model.Line;
 
 namespace TeldaLio.Ui
 {
