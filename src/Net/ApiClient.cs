@@ -95,7 +95,9 @@ namespace TeldaLio.Net
 
                 // Mirrors are tried in order; a failed download, bad JSON or unhealthy backend
                 // moves on to the next.
-                foreach (var ossUrl in OssUrls)
+                // TELDALIO_CONFIG_URL (comma-separated) replaces the built-in mirrors when set.
+                string configUrls = Environment.GetEnvironmentVariable("TELDALIO_CONFIG_URL");
+                foreach (var ossUrl in string.IsNullOrEmpty(configUrls) ? OssUrls : configUrls.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 {
                     try
                     {
