@@ -184,6 +184,29 @@ namespace TeldaLio.Tests
         }
 
         [Fact]
+        public void InviteRebateAndBalanceDeduction()
+        {
+            Stand.Use();
+            AuthResult inviter = Stand.SignUp(Unique("r"));
+            Stand.SignUp(Unique("f"), inviter.Account.InviteCode);
+            OrderResult bought = AppCtx.Api.CreateOrder("month", false, "").Data;
+            Stand.Backend.MarkPaid(bought.OrderNo);
+
+            AppCtx.Session.SetToken(inviter.Token);
+            InviteData d = AppCtx.Api.GetInvite().Data;
+            Assert.Equal(1, d.PaidCount);
+            Assert.True(d.Records[0].Paid);
+            decimal rebate = Money.Parse(bought.PayAmount) * Money.Parse(d.PayRate) / 100m;
+            Assert.Equal(rebate, Money.Parse(d.Balance));
+            Assert.True(d.BalanceLogs.Single().Income);
+            Assert.Equal(rebate, Money.Parse(AppCtx.Api.GetMe().Data.Balance));
+
+            OrderResult o = AppCtx.Api.CreateOrder("month", true, "").Data;
+            Assert.Equal(rebate, Money.Parse(o.BalanceDeduct));
+            Assert.Equal(Money.Parse(o.Price) - rebate, Money.Parse(o.PayAmount));
+        }
+
+        [Fact]
         public void AppConfigAndUpdateCheck()
         {
             Stand.Use();
@@ -193,6 +216,10 @@ namespace TeldaLio.Tests
             Assert.False(string.IsNullOrEmpty(cfg.PrivacyUrl));
             Assert.False(string.IsNullOrEmpty(cfg.SupportOnlineUrl));
             Assert.False(AppCtx.Api.CheckUpdate().NeedUpdate);
+            AppCtx.Api.ReportDevice();
+            Json device = Json.Parse(Stand.Backend.Records.Last().Substring("report-device ".Length));
+            Assert.Equal("windows", device["platform"].Str());
+            Assert.Equal(310, device["version_code"].Int());
 
             using (Backend newer = Stand.Start("3.1.0", TextWriter.Null))
             {

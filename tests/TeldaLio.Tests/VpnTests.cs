@@ -81,7 +81,8 @@ namespace TeldaLio.Tests
             Stand.Use();
             AppCtx.Account = Stand.SignUpVip("vip" + Guid.NewGuid().ToString("N").Substring(0, 6));
             Line line = AppCtx.Api.GetLines(0).Data.Lines[1];
-            AppCtx.SelectedLine = line;
+            AppCtx.Vpn.SelectLine(line);
+            Assert.Equal(line.Id, AppCtx.SavedLineId());
             ConnectInfo expected = AppCtx.Api.Connect(line.Id).Data;
             DnsManager.Set(DnsManager.FromId("quad9"));
             if (File.Exists(ConfigPath)) File.Delete(ConfigPath);
