@@ -10,19 +10,19 @@ namespace TeldaLio.Ui
     {
         // ---- 品牌渐变 ----
         public static readonly Color G1 = C(0xFF3D7BFF);
-        public static readonly Color G2 = C(0xFF27C4E8);
+        private static readonly Color G2 = C(0xFF27C4E8);
         public static readonly Color Glow = C(0x803D7BFF);
 
         // ---- 基础色：Good 为强调/成功绿，Warn 琥珀，Bad 红 ----
-        public static readonly Color Bg = C(0xFFF4F6FB);
-        public static readonly Color Card = C(0xFFFFFFFF);
-        public static readonly Color White = C(0xFFFFFFFF);
-        public static readonly Color Ink = C(0xFF1B2330);
-        public static readonly Color Muted = C(0xFF6B7588);
+        private static readonly Color Bg = C(0xFFF4F6FB);
+        private static readonly Color Card = C(0xFFFFFFFF);
+        private static readonly Color White = C(0xFFFFFFFF);
+        private static readonly Color Ink = C(0xFF1B2330);
+        private static readonly Color Muted = C(0xFF6B7588);
         public static readonly Color Faint = C(0xFFA3ABBD);
-        public static readonly Color Soft = C(0xFFE6F8F1);
-        public static readonly Color Good = C(0xFF12B886);
-        public static readonly Color Warn = C(0xFFF5A623);
+        private static readonly Color Soft = C(0xFFE6F8F1);
+        private static readonly Color Good = C(0xFF12B886);
+        private static readonly Color Warn = C(0xFFF5A623);
         public static readonly Color Bad = C(0xFFF0524F);
 
         // ---- 线条与辅助色 ----

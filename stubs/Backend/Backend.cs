@@ -56,6 +56,11 @@ namespace TeldaLio.Stubs
         private const decimal CnyPerUsdt = 7.2m;
         private const long NodesVersion = 3;
         private static readonly string[] Open = { "auth/login", "auth/register", "auth/send-code", "auth/forgot-reset" };
+        /// <summary>
+        /// Asked at every start, before anyone logs in (MainWindow.Bootstrap): served without a token,
+        /// while a token that is sent must still be valid.
+        /// </summary>
+        private static readonly string[] Guest = { "app-config", "check-update", "crash-report" };
 
         private sealed class User
         {
@@ -241,7 +246,7 @@ namespace TeldaLio.Stubs
 
             string p = path.Substring(Client.Length);
             User me = null;
-            if (!Open.Contains(p))
+            if (!Open.Contains(p) && !(Guest.Contains(p) && Token(req) == ""))
             {
                 me = Authenticate(req);
                 if (me == null) { status = 401; return Fail(401, "unauthorized"); }
@@ -281,7 +286,7 @@ namespace TeldaLio.Stubs
                 case "POST crash-report":
                 case "POST ping":
                     Records.Add(p + " " + text);
-                    Print(p + " from " + Name(me) + " " + text);
+                    Print(p + " from " + (me != null ? Name(me) : "a guest") + " " + text);
                     return Ok(null);
             }
             if (verb == "GET" && p.StartsWith("orders/"))

@@ -210,6 +210,8 @@ namespace TeldaLio.Tests
         public void AppConfigAndUpdateCheck()
         {
             Stand.Use();
+            // Asked at start, before a log in.
+            Assert.NotNull(AppCtx.Api.GetAppConfig());
             Stand.SignUp(Unique("a"));
             AppConfigData cfg = AppCtx.Api.GetAppConfig();
             Assert.False(string.IsNullOrEmpty(cfg.WebsiteUrl));
