@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -87,13 +86,13 @@ namespace TeldaLio.Ui.Views
             {
                 string url = cfg.WebsiteUrl;
                 AddRow("M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm-1 17.93c-3.95-.49-7-3.85-7-7.93 0-.62.08-1.21.21-1.79L9 15v1c0 1.1.9 2 2 2v1.93zm6.9-2.54c-.26-.81-1-1.39-1.9-1.39h-1v-3c0-.55-.45-1-1-1H8v-2h2c.55 0 1-.45 1-1V7h2c1.1 0 2-.9 2-2v-.41c2.93 1.19 5 4.06 5 7.41 0 2.08-.8 3.97-2.1 5.39z",
-                    S.T("website"), delegate { Open(url); });
+                    S.T("website"), delegate { SupportView.Open(url); });
             }
             if (cfg != null && !string.IsNullOrEmpty(cfg.PrivacyUrl))
             {
                 string url = cfg.PrivacyUrl;
                 AddRow("M12 1L3 5v6c0 5.55 3.84 10.74 9 12 5.16-1.26 9-6.45 9-12V5l-9-4zm0 10.99h7c-.53 4.12-3.28 7.79-7 8.94V12H5V6.3l7-3.11v8.8z",
-                    S.T("privacy_policy"), delegate { Open(url); });
+                    S.T("privacy_policy"), delegate { SupportView.Open(url); });
             }
             _body.Children.Add(AboutCard());
         }
@@ -186,7 +185,7 @@ namespace TeldaLio.Ui.Views
             bool limited = acc.TrafficLimit > 0;
             string limit = limited ? Money.Traffic(acc.TrafficLimit) : S.T("traffic_unlimited");
             string used = Money.Traffic(acc.TrafficUsed);
-            StackPanel traffic = new StackPanel();
+            StackPanel traffic = new StackPanel { Margin = new Thickness(17, 15, 17, 15) };
             traffic.Children.Add(Fonts.Regular(S.T("account_traffic_month"), 12, Theme.FaintBrush));
             TextBlock tv = Fonts.Heavy((string.IsNullOrEmpty(used) ? "0" : used) + " / " + limit, 15, Theme.InkBrush);
             tv.Margin = new Thickness(0, 4, 0, 0);
@@ -198,12 +197,11 @@ namespace TeldaLio.Ui.Views
                 pt.Margin = new Thickness(0, 3, 0, 0);
                 traffic.Children.Add(pt);
             }
-            StackPanel devices = new StackPanel();
+            StackPanel devices = new StackPanel { Margin = new Thickness(17, 15, 17, 15) };
             devices.Children.Add(Fonts.Regular(S.T("account_online_devices"), 12, Theme.FaintBrush));
             TextBlock dv = Fonts.Heavy(S.F("account_devices_fmt", acc.DeviceCount, acc.DeviceLimit), 15, Theme.InkBrush);
             dv.Margin = new Thickness(0, 4, 0, 0);
             devices.Children.Add(dv);
-            foreach (StackPanel p in new[] { traffic, devices }) p.Margin = new Thickness(17, 15, 17, 15);
             return Widgets.GroupCard(new FrameworkElement[] { traffic, devices }, 18);
         }
 
@@ -306,15 +304,6 @@ namespace TeldaLio.Ui.Views
                 ApiResult<bool> r = AppCtx.Api.LogoutOthers();
                 Main.ShowToast(r.Ok ? I18n.Instance.T("common_ok") : (string.IsNullOrEmpty(r.Message) ? "-" : r.Message));
             });
-        }
-
-        private void Open(string url)
-        {
-            try
-            {
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-            }
-            catch { }
         }
     }
 }

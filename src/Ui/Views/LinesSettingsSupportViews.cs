@@ -528,7 +528,7 @@ namespace TeldaLio.Ui.Views
             return card;
         }
 
-        private void Open(string url)
+        internal static void Open(string url)
         {
             if (string.IsNullOrEmpty(url)) { return; }
             try

@@ -209,7 +209,7 @@ namespace TeldaLio.Ui.Views
             string pwd = _pwd.Value;
             if (!Check(account.Length > 0, "login_err_account")) return;
             if (!Check(pwd.Length >= 6, "login_err_pwd")) return;
-            RunAuth(delegate { return AppCtx.Api.Login(account, pwd); });
+            Request(delegate { return AppCtx.Api.Login(account, pwd); }, Main.AfterLogin);
         }
 
         private void OnRegister()
@@ -220,48 +220,38 @@ namespace TeldaLio.Ui.Views
             if (!Check(AccountRule.IsMatch(account), "login_err_account")) return;
             if (!Check(pwd.Length >= 6, "login_err_pwd")) return;
             if (!Check(pwd == _pwd2.Value, "login_err_pwd_mismatch")) return;
-            RunAuth(delegate { return AppCtx.Api.Register(account, pwd, invite); });
+            Request(delegate { return AppCtx.Api.Register(account, pwd, invite); }, Main.AfterLogin);
         }
 
         /// <summary>
-        /// Log in and sign up both end here: success hands the token and account to the main
-        /// window, failure shows the server's message.
+        /// Every request runs off the UI thread, one at a time: success hands the data on, on the
+        /// UI thread; failure shows the server's message.
         /// </summary>
-        private void RunAuth(Func<ApiResult<AuthResult>> call)
+        private void Request<T>(Func<ApiResult<T>> call, Action<T> onOk)
         {
             if (_busy) return;
             _busy = true;
             Main.Run(delegate
             {
-                ApiResult<AuthResult> r = call();
+                ApiResult<T> r = call();
                 Dispatch.OnUi(delegate
                 {
                     _busy = false;
-                    if (r.Ok && r.Data != null) Main.AfterLogin(r.Data);
-                    else ShowError(r.Message);
+                    if (r.Ok && r.Data != null) onOk(r.Data);
+                    else Main.ShowToast(string.IsNullOrEmpty(r.Message) ? "-" : r.Message);
                 });
             });
         }
 
         private void OnSendCode()
         {
-            if (_busy || _countdown > 0) return;
+            if (_countdown > 0) return;
             string email = _email.Value.Trim();
             if (!Check(IsEmail(email), "login_err_email")) return;
-            _busy = true;
-            Main.Run(delegate
+            Request(delegate { return AppCtx.Api.SendEmailCode(email, "forgot"); }, delegate
             {
-                ApiResult<bool> r = AppCtx.Api.SendEmailCode(email, "forgot");
-                Dispatch.OnUi(delegate
-                {
-                    _busy = false;
-                    if (r.Ok)
-                    {
-                        Main.ShowToast(I18n.Instance.T("login_code_sent"));
-                        StartCountdown();
-                    }
-                    else ShowError(r.Message);
-                });
+                Main.ShowToast(I18n.Instance.T("login_code_sent"));
+                StartCountdown();
             });
         }
 
@@ -273,25 +263,12 @@ namespace TeldaLio.Ui.Views
             if (!Check(IsEmail(email), "login_err_email")) return;
             if (!Check(code.Length > 0, "login_err_code")) return;
             if (!Check(pwd.Length >= 6, "login_err_pwd")) return;
-            if (_busy) return;
-            _busy = true;
-            Main.Run(delegate
+            Request(delegate { return AppCtx.Api.ForgotReset(email, code, pwd); }, delegate
             {
-                ApiResult<bool> r = AppCtx.Api.ForgotReset(email, code, pwd);
-                Dispatch.OnUi(delegate
-                {
-                    _busy = false;
-                    if (!r.Ok) { ShowError(r.Message); return; }
-                    Main.ShowToast(I18n.Instance.T("login_reset_ok"));
-                    SetMode(Mode.Login);
-                    _account.Value = email;
-                });
+                Main.ShowToast(I18n.Instance.T("login_reset_ok"));
+                SetMode(Mode.Login);
+                _account.Value = email;
             });
-        }
-
-        private void ShowError(string msg)
-        {
-            Main.ShowToast(string.IsNullOrEmpty(msg) ? "-" : msg);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -105,7 +104,7 @@ namespace TeldaLio.Ui.Views
             {
                 _body.Children.Add(Hint(i.T("pay_redirect_hint")));
                 string url = o.PayUrl;
-                Border open = Widgets.GradButton(i.T("pay_open_link"), delegate { Open(url); }, true);
+                Border open = Widgets.GradButton(i.T("pay_open_link"), delegate { SupportView.Open(url); }, true);
                 open.Margin = new Thickness(0, 12, 0, 0);
                 _body.Children.Add(open);
             }
@@ -155,15 +154,6 @@ namespace TeldaLio.Ui.Views
             {
                 Clipboard.SetText(s ?? "");
                 Main.ShowToast(I18n.Instance.T("copied"));
-            }
-            catch { }
-        }
-
-        private void Open(string url)
-        {
-            try
-            {
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             }
             catch { }
         }
