@@ -13,6 +13,7 @@ namespace TeldaLio.App
     {
         private static readonly object _lock = new object();
         private static Dictionary<string, string> _map;
+        private static volatile bool _loadFailed;
 
         private static string File
         {
@@ -21,15 +22,16 @@ namespace TeldaLio.App
 
         /// <summary>
         /// Double-checked load: the outer check avoids locking once loaded, the inner one stops two
-        /// threads loading twice.
+        /// threads loading twice. A file that could not be read is read again on the next call.
         /// </summary>
         private static void EnsureLoaded()
         {
-            if (_map != null) return;
+            if (_map != null && !_loadFailed) return;
             lock (_lock)
             {
-                if (_map != null) return;
+                if (_map != null && !_loadFailed) return;
                 Dictionary<string, string> tmp = new Dictionary<string, string>();
+                bool failed = false;
                 try
                 {
                     if (System.IO.File.Exists(File))
@@ -42,10 +44,13 @@ namespace TeldaLio.App
                         }
                     }
                 }
-                catch { }
+                catch { failed = true; }
+                // Values set while the file could not be read win over the file's.
+                if (_map != null) foreach (KeyValuePair<string, string> kv in _map) tmp[kv.Key] = kv.Value;
                 // Published only after parsing completes, so readers never see a half-filled map;
                 // a corrupt file yields an empty map.
                 _map = tmp;
+                _loadFailed = failed;
             }
         }
 
@@ -123,8 +128,10 @@ namespace TeldaLio.App
         {
             EnsureLoaded();
             string v;
-            // Reads without the lock; Set modifies the same map under the lock.
-            return _map.TryGetValue(key, out v) ? v : def;
+            lock (_lock)
+            {
+                return _map.TryGetValue(key, out v) ? v : def;
+            }
         }
 
         public static void Set(string key, string val)
@@ -148,8 +155,12 @@ namespace TeldaLio.App
             }
         }
 
+        /// <summary>
+        /// Nothing is written while the file could not be read, so its other keys are not lost.
+        /// </summary>
         private static void Save()
         {
+            if (_loadFailed) return;
             // Serialize flat JSON manually.
             StringBuilder sb = new StringBuilder();
             sb.Append('{');

@@ -219,7 +219,7 @@ namespace TeldaLio.Net
 
                     // Blocks the calling thread until the response is read or the 25 s timeout
                     // fires.
-                    var resp = _http.SendAsync(req).GetAwaiter().GetResult();
+                    using var resp = _http.SendAsync(req).GetAwaiter().GetResult();
 
                     // 对齐 Kotlin UnauthorizedInterceptor：401 → 清 token + 回调
                     if (resp.StatusCode == HttpStatusCode.Unauthorized)

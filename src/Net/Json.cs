@@ -275,7 +275,7 @@ namespace TeldaLio.Net
                 var v = kv[i + 1];
                 if (v == null) sb.Append("null");
                 else if (v is bool) sb.Append(((bool)v) ? "true" : "false");
-                else if (v is int || v is long) sb.Append(Convert.ToString(v, CultureInfo.InvariantCulture));
+                else if (v is int || v is long || v is double || v is decimal) sb.Append(Convert.ToString(v, CultureInfo.InvariantCulture));
                 else sb.Append(Encode(v.ToString()));
             }
             sb.Append('}');

@@ -434,9 +434,10 @@ namespace TeldaLio.Ui
             DoubleAnimation a = new DoubleAnimation(0, ContentW, new Duration(TimeSpan.FromMilliseconds(210)));
             a.EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn };
             // The state is cleared only when the animation ends, so _overlay still reports the old
-            // panel during the 210 ms slide.
+            // panel during the 210 ms slide; an overlay opened meanwhile is left in place.
             a.Completed += delegate(object s, EventArgs e)
             {
+                if (_overlayView != v || v.RenderTransform != tr) return;
                 _overlay = Overlay.None;
                 _overlayView = null;
                 _overlayHost.IsHitTestVisible = false;
@@ -556,13 +557,13 @@ namespace TeldaLio.Ui
             {
                 DoubleAnimation a = new DoubleAnimation(0, ContentH, new Duration(TimeSpan.FromMilliseconds(200)));
                 a.EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn };
-                a.Completed += delegate { CloseSheetImmediate(); };
+                a.Completed += delegate { if (_sheetContent == content) CloseSheetImmediate(); };
                 tr.BeginAnimation(TranslateTransform.YProperty, a);
             }
             else
             {
                 DoubleAnimation a = new DoubleAnimation(1, 0, new Duration(TimeSpan.FromMilliseconds(160)));
-                a.Completed += delegate { CloseSheetImmediate(); };
+                a.Completed += delegate { if (_sheetContent == content) CloseSheetImmediate(); };
                 content.BeginAnimation(UIElement.OpacityProperty, a);
             }
         }

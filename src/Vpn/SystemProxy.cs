@@ -14,7 +14,7 @@ namespace TeldaLio.Vpn {
         private static extern bool InternetSetOption(IntPtr hInternet, int dwOption, IntPtr lpBuffer, int dwBufferLength);
 
         private const string ProxyOverrideValue =
-            "localhost;127.*;10.*;172.16.*;172.17.*;172.18.*;172.19.*;172.2*;172.3*;192.168.*;<local>";
+            "localhost;127.*;10.*;172.16.*;172.17.*;172.18.*;172.19.*;172.20.*;172.21.*;172.22.*;172.23.*;172.24.*;172.25.*;172.26.*;172.27.*;172.28.*;172.29.*;172.30.*;172.31.*;192.168.*;<local>";
 
         public static void EnableLocalHttpProxy() {
             string server = "127.0.0.1:" + AppVersion.HttpPort;
@@ -41,6 +41,7 @@ namespace TeldaLio.Vpn {
                         if (!string.IsNullOrEmpty(server)) k.SetValue("ProxyServer", server, RegistryValueKind.String);
                         else { try { k.DeleteValue("ProxyServer", false); } catch { } }
                         if (!string.IsNullOrEmpty(ovr)) k.SetValue("ProxyOverride", ovr, RegistryValueKind.String);
+                        else { try { k.DeleteValue("ProxyOverride", false); } catch { } }
                         Prefs.Set("proxy_backup.has", "0");
                     } else {
                         k.SetValue("ProxyEnable", 0, RegistryValueKind.DWord);

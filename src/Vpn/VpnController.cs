@@ -20,6 +20,7 @@ namespace TeldaLio.Vpn {
 
         private VpnState _state = VpnState.Disconnected;
         private int _needVip;
+        private int _attempt;
         private Timer _heartbeat;
 
         public event Action<VpnState> StateChanged;
@@ -47,7 +48,8 @@ namespace TeldaLio.Vpn {
             if (acc != null && !acc.IsVip) { Interlocked.Exchange(ref _needVip, 1); SetError("请先开通会员"); return; }
             SetState(VpnState.Connecting);
             SetError("");
-            Task.Run(() => ConnectCore());
+            int attempt = Interlocked.Increment(ref _attempt);
+            Task.Run(() => ConnectCore(attempt));
         }
 
         public void SelectLine(Line line) {
@@ -55,18 +57,21 @@ namespace TeldaLio.Vpn {
             AppCtx.SelectedLine = line;
             if (_state == VpnState.Connected) {
                 SetState(VpnState.Connecting);
+                int attempt = Interlocked.Increment(ref _attempt);
                 Task.Run(() => {
                     try { _xray.Stop(); } catch { }
-                    ConnectCore();
+                    ConnectCore(attempt);
                 });
             }
         }
 
-        private void ConnectCore() {
+        /// <summary>A disconnect or a newer connect bumps the attempt; this one then stops.</summary>
+        private void ConnectCore(int attempt) {
             try {
                 Line line = AppCtx.SelectedLine;
                 string lineId = line != null ? line.Id : "0";
                 ApiResult<ConnectInfo> r = _api.Connect(lineId);
+                if (attempt != Volatile.Read(ref _attempt)) return;
                 if (!r.Ok || r.Data == null) {
                     _xray.Stop();
                     SystemProxy.DisableAndRestore();
@@ -81,6 +86,7 @@ namespace TeldaLio.Vpn {
                 string json = XrayConfigBuilder.Build(info);
                 _xray.Start(json);
                 SystemProxy.EnableLocalHttpProxy();
+                if (attempt != Volatile.Read(ref _attempt)) { _xray.Stop(); SystemProxy.DisableAndRestore(); return; }
                 SetState(VpnState.Connected);
                 try { _api.Ping(); } catch { }
                 StartHeartbeat();
@@ -93,6 +99,7 @@ namespace TeldaLio.Vpn {
 
         public void Disconnect() {
             if (_state == VpnState.Disconnected || _state == VpnState.Disconnecting) return;
+            Interlocked.Increment(ref _attempt);
             StopHeartbeat();
             SetState(VpnState.Disconnecting);
             Task.Run(() => {
@@ -103,6 +110,7 @@ namespace TeldaLio.Vpn {
 
         /// <summary>应用退出前静默断开。</summary>
         public void DisconnectQuietly() {
+            Interlocked.Increment(ref _attempt);
             StopHeartbeat();
             try { _xray.Stop(); } finally {
                 SystemProxy.DisableAndRestore();

@@ -112,5 +112,25 @@ namespace TeldaLio.Tests
                 DnsManager.Set(DnsManager.System);
             }
         }
+
+        [Fact]
+        public void DisconnectWhileConnectingKeepsTheCoreStopped()
+        {
+            Stand.Use();
+            AppCtx.Account = Stand.SignUpVip("vip" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            string runsBefore = File.Exists(StandInLog) ? File.ReadAllText(StandInLog) : "";
+            try
+            {
+                AppCtx.Vpn.Connect();
+                AppCtx.Vpn.Disconnect();
+                Stopwatch w = Stopwatch.StartNew();
+                while (AppCtx.Vpn.State != VpnState.Disconnected && w.Elapsed < TimeSpan.FromSeconds(20)) Thread.Sleep(50);
+                // Long enough for a connect that ran on to start the core.
+                Thread.Sleep(1500);
+                Assert.Equal(VpnState.Disconnected, AppCtx.Vpn.State);
+                Assert.Equal(runsBefore, File.Exists(StandInLog) ? File.ReadAllText(StandInLog) : "");
+            }
+            finally { AppCtx.Vpn.DisconnectQuietly(); }
+        }
     }
 }

@@ -23,6 +23,8 @@ namespace TeldaLio.Ui.Views
         private readonly Border _chip = new Border();
         private readonly TextBlock _chipText;
         private readonly TextBlock _nodeName;
+        private readonly TextBlock _nodeLabel;
+        private readonly TextBlock _switchHint;
         private readonly Border _flagTile = new Border { Width = 48, Height = 48,
             CornerRadius = new CornerRadius(14), Background = Theme.SoftBrush };
         private readonly Border _protection = new Border();
@@ -34,6 +36,8 @@ namespace TeldaLio.Ui.Views
             _statusLabel = Fonts.Semi("", 14, Theme.MutedBrush);
             _chipText = Fonts.Bold("", 12.5, Theme.GoodBrush);
             _nodeName = Fonts.Bold("", 15.5, Theme.InkBrush);
+            _nodeLabel = Fonts.Regular("", 12, Theme.FaintBrush);
+            _switchHint = Fonts.Semi("", 11.5, Theme.FaintBrush);
 
             var col = new StackPanel { Margin = new Thickness(24, 10, 24, 16) };
             col.Children.Add(BuildHeader());
@@ -165,19 +169,15 @@ namespace TeldaLio.Ui.Views
             g.Children.Add(_flagTile);
 
             var info = new StackPanel { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-            // This label and the "switch" hint are translated once, at build time, and Refresh
-            // does not set them again.
-            var nodeLabel = Fonts.Regular(I18n.Instance.T("current_node"), 12, Theme.FaintBrush);
-            info.Children.Add(nodeLabel);
+            info.Children.Add(_nodeLabel);
             _nodeName.Margin = new Thickness(0, 2, 0, 0);
             info.Children.Add(_nodeName);
             Grid.SetColumn(info, 1);
             g.Children.Add(info);
 
-            var sw = Fonts.Semi(I18n.Instance.T("home_switch"), 11.5, Theme.FaintBrush);
-            sw.VerticalAlignment = VerticalAlignment.Center;
-            Grid.SetColumn(sw, 2);
-            g.Children.Add(sw);
+            _switchHint.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(_switchHint, 2);
+            g.Children.Add(_switchHint);
 
             card.Child = g;
             return card;
@@ -237,6 +237,8 @@ namespace TeldaLio.Ui.Views
                 _chipText.Text = i.T("login_login");
             }
 
+            _nodeLabel.Text = i.T("current_node");
+            _switchHint.Text = i.T("home_switch");
             var line = AppCtx.SelectedLine;
             if (line != null)
             {
