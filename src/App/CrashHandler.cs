@@ -20,10 +20,8 @@ namespace TeldaLio.App
             {
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("platform=windows");
-                sb.AppendLine("app_version=3.0.10");
-                // These version values are repeated as the fallback in CrashReporter and must be
-                // kept in step.
-                sb.AppendLine("version_code=" + 310);
+                sb.AppendLine("app_version=" + AppVersion.Version);
+                sb.AppendLine("version_code=" + AppVersion.VersionCode);
                 sb.AppendLine("os_version=" + DeviceInfo.OsVersion());
                 sb.AppendLine("device_model=" + DeviceInfo.DeviceModel());
                 sb.AppendLine("device_arch=" + DeviceInfo.Arch());

@@ -29,7 +29,7 @@ namespace TeldaLio.App
                         Dictionary<string, string> m = Parse(File.ReadAllText(path));
                         string body = Json.Object(
                             "platform", Get(m, "platform", "windows"),
-                            "app_version", Get(m, "app_version", "3.0.10"),
+                            "app_version", Get(m, "app_version", AppVersion.Version),
                             "os_version", Get(m, "os_version", ""),
                             "device_model", Get(m, "device_model", ""),
                             "device_arch", Get(m, "device_arch", ""),

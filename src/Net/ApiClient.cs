@@ -180,7 +180,7 @@ namespace TeldaLio.Net
             // UTF-8 编码，对齐 Kotlin URLEncoder.encode(model, "UTF-8")
             req.Headers.TryAddWithoutValidation("X-Device-Model", System.Uri.EscapeDataString(DeviceInfo.DeviceModel()));
             // 对齐手机端 BuildConfig.VERSION_NAME
-            req.Headers.TryAddWithoutValidation("X-App-Version", "3.0.10");
+            req.Headers.TryAddWithoutValidation("X-App-Version", AppVersion.Version);
             // 登录用户携带 Bearer token（对齐手机端 ApiInterceptor）
             string token = _session.GetToken();
             if (!string.IsNullOrEmpty(token))
@@ -392,8 +392,8 @@ namespace TeldaLio.Net
                 "platform", "windows",
                 "os_version", DeviceInfo.OsVersion(),
                 "device_model", DeviceInfo.DeviceModel(),
-                "app_version", "3.0.10",
-                "version_code", 310L);
+                "app_version", AppVersion.Version,
+                "version_code", AppVersion.VersionCode);
             int code; string msg;
             Call("POST", "/api/v1/client/report-device", body, out code, out msg);
         }

@@ -76,7 +76,7 @@ namespace TeldaLio.Ui
             // giving a 432x812 window.
             Width = ContentW + 32;   // 外带 16 阴影边距
             Height = ContentH + 32;
-            Title = "最强VPN";
+            Title = AppVersion.Name;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             // A missing or unreadable icon file is ignored so startup never fails over the icon.
             try { string ico = System.IO.Path.Combine(TeldaLio.App.Paths.InstallDir(), "app.ico"); if (System.IO.File.Exists(ico)) Icon = System.Windows.Media.Imaging.BitmapFrame.Create(new Uri(ico)); } catch { }
@@ -117,7 +117,7 @@ namespace TeldaLio.Ui
             {
                 _tray = new System.Windows.Forms.NotifyIcon();
                 try { string ico = System.IO.Path.Combine(TeldaLio.App.Paths.InstallDir(), "app.ico"); if (System.IO.File.Exists(ico)) _tray.Icon = new System.Drawing.Icon(ico); } catch { }
-                _tray.Text = "最强VPN";
+                _tray.Text = AppVersion.Name;
                 _tray.Visible = true;
                 var menu = new System.Windows.Forms.ContextMenuStrip();
                 menu.Items.Add(I18n.Instance.T("tray_show"), null, delegate(object s, EventArgs e) { RestoreFromTray(); });

@@ -93,7 +93,7 @@ namespace TeldaLio.Ui.Views
             Grid.SetColumn(shield, 0);
             g.Children.Add(shield);
 
-            var title = Fonts.Heavy("最强VPN", 16, Theme.InkBrush);
+            var title = Fonts.Heavy(AppVersion.Name, 16, Theme.InkBrush);
             title.VerticalAlignment = VerticalAlignment.Center;
             title.Margin = new Thickness(9, 0, 0, 0);
             Grid.SetColumn(title, 1);
