@@ -6,14 +6,13 @@ using System.Windows.Media;
 using System.Collections.Generic;
 using System.Diagnostics;
 using TeldaLio.App;
+using TeldaLio.I18nNs;
 using TeldaLio.Ui;
 using TeldaLio.Model;
 using TeldaLio.Vpn;
 
 namespace TeldaLio.Ui.Views
 {
-    using I18nNs = global::TeldaLio.I18nNs.I18n;
-
     /// <summary>
     /// 线路视图 —— 线路列表，选中后切换并关闭。
     /// </summary>
@@ -41,7 +40,7 @@ namespace TeldaLio.Ui.Views
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-            FrameworkElement header = Widgets.HeaderClose(I18nNs.Instance.T("select_node"),
+            FrameworkElement header = Widgets.HeaderClose(I18n.Instance.T("select_node"),
                 delegate { Main.HideOverlay(); });
             Grid.SetRow(header, 0);
             root.Children.Add(header);
@@ -92,7 +91,7 @@ namespace TeldaLio.Ui.Views
             _search.CaretBrush = Theme.G1Brush;
             Grid.SetColumn(_search, 1);
 
-            TextBlock hint = Fonts.Regular(I18nNs.Instance.T("servers_search_hint"), 14, Theme.Solid(Theme.SearchHint));
+            TextBlock hint = Fonts.Regular(I18n.Instance.T("servers_search_hint"), 14, Theme.Solid(Theme.SearchHint));
             hint.VerticalAlignment = VerticalAlignment.Center;
             hint.Margin = new Thickness(10, 0, 0, 0);
             // Without this, clicks on the placeholder would land on the hint instead of focusing
@@ -156,7 +155,7 @@ namespace TeldaLio.Ui.Views
             // Reached both when there are no lines at all and when the query matches none.
             if (_list.Children.Count == 0)
             {
-                TextBlock empty = Fonts.Regular(I18nNs.Instance.T("no_nodes"), 13, Theme.FaintBrush);
+                TextBlock empty = Fonts.Regular(I18n.Instance.T("no_nodes"), 13, Theme.FaintBrush);
                 empty.HorizontalAlignment = HorizontalAlignment.Center;
                 empty.Margin = new Thickness(0, 40, 0, 0);
                 _list.Children.Add(empty);
@@ -196,7 +195,7 @@ namespace TeldaLio.Ui.Views
             // appears only on a selected line that is not busy.
             if (l.IsBusy)
             {
-                right = Fonts.Semi(I18nNs.Instance.T("servers_busy"), 12, Theme.WarnBrush);
+                right = Fonts.Semi(I18n.Instance.T("servers_busy"), 12, Theme.WarnBrush);
             }
             else if (selected)
             {
@@ -274,7 +273,7 @@ namespace TeldaLio.Ui.Views
         /// </summary>
         public override void Refresh()
         {
-            I18nNs i = I18nNs.Instance;
+            I18n i = I18n.Instance;
             _body.Children.Clear();
             _body.Children.Add(Widgets.HeaderBack(i.T("settings"), delegate { Main.HideOverlay(); }));
 
@@ -306,7 +305,7 @@ namespace TeldaLio.Ui.Views
 
         private string DnsName()
         {
-            return I18nNs.Instance.T(DnsManager.Selected().NameKey);
+            return I18n.Instance.T(DnsManager.Selected().NameKey);
         }
 
         private FrameworkElement Row(string title, string value, Action onClick)
@@ -336,7 +335,7 @@ namespace TeldaLio.Ui.Views
         // —— 选择弹层 ——
         private void ShowDnsPicker()
         {
-            I18nNs i = I18nNs.Instance;
+            I18n i = I18n.Instance;
             StackPanel body = new StackPanel();
             body.Children.Add(Fonts.Heavy(i.T("settings_dns"), 18, Theme.InkBrush));
             TextBlock sub = Fonts.Regular(i.T("dns_picker_desc"), 12.5, Theme.MutedBrush);
@@ -345,11 +344,8 @@ namespace TeldaLio.Ui.Views
             body.Children.Add(sub);
 
             DnsOption cur = DnsManager.Selected();
-            foreach (DnsOption opt in DnsManager.All)
+            foreach (DnsOption o in DnsManager.All)
             {
-                // A copy per iteration so each click handler captures its own option; C# 5 foreach
-                // already does this, but the local makes it explicit.
-                DnsOption o = opt;
                 body.Children.Add(Widgets.OptionRow(i.T(o.NameKey), o.Id == cur.Id,
                     delegate
                     {
@@ -366,14 +362,14 @@ namespace TeldaLio.Ui.Views
 
         private void ShowLangPicker()
         {
-            I18nNs i = I18nNs.Instance;
+            I18n i = I18n.Instance;
             StackPanel body = new StackPanel();
             body.Children.Add(Fonts.Heavy(i.T("language"), 18, Theme.InkBrush));
             body.Children.Add(SpacerV(12));
             body.Children.Add(Widgets.OptionRow(i.T("lang_zh"), !i.IsEn,
-                delegate { I18nNs.Instance.SetLang("zh-Hans"); Main.CloseSheet(); Refresh(); }));
+                delegate { I18n.Instance.SetLang("zh-Hans"); Main.CloseSheet(); Refresh(); }));
             body.Children.Add(Widgets.OptionRow(i.T("lang_en"), i.IsEn,
-                delegate { I18nNs.Instance.SetLang("en"); Main.CloseSheet(); Refresh(); }));
+                delegate { I18n.Instance.SetLang("en"); Main.CloseSheet(); Refresh(); }));
             Main.ShowBottomSheet(Widgets.SheetContainer(body));
         }
     }
@@ -400,7 +396,7 @@ namespace TeldaLio.Ui.Views
 
         public override void Refresh()
         {
-            I18nNs i = I18nNs.Instance;
+            I18n i = I18n.Instance;
             _body.Children.Clear();
             _body.Children.Add(Widgets.HeaderClose(i.T("support_title"), delegate { Main.HideOverlay(); }));
 
@@ -448,7 +444,7 @@ namespace TeldaLio.Ui.Views
 
         private FrameworkElement OnlineCard(string url, string hours)
         {
-            I18nNs i = I18nNs.Instance;
+            I18n i = I18n.Instance;
             Border card = Widgets.Card(20, 16);
             Grid g = new Grid();
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -493,7 +489,7 @@ namespace TeldaLio.Ui.Views
 
         private FrameworkElement TelegramCard(string tg)
         {
-            I18nNs i = I18nNs.Instance;
+            I18n i = I18n.Instance;
             Border card = Widgets.Card(20, 16);
             Grid g = new Grid();
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
