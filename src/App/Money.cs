@@ -16,8 +16,7 @@ namespace TeldaLio.App
         public static string Fmt(decimal v)
         {
             // Up to eight decimals with trailing zeros dropped, e.g. 1.50000000 -> "1.5".
-            string s = v.ToString("0.########", CultureInfo.InvariantCulture);
-            return s;
+            return v.ToString("0.########", CultureInfo.InvariantCulture);
         }
 
         public static string Fmt(string s)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TeldaLio;
 
 namespace TeldaLio.I18nNs
 {

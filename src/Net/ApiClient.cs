@@ -158,7 +158,7 @@ namespace TeldaLio.Net
                 // whole response before returning.
                 using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSec)))
                 using (var msg = new HttpRequestMessage(HttpMethod.Get, url))
-                using (var resp = _http.SendAsync(msg, System.Net.Http.HttpCompletionOption.ResponseContentRead, cts.Token)
+                using (var resp = _http.SendAsync(msg, HttpCompletionOption.ResponseContentRead, cts.Token)
                                         .GetAwaiter().GetResult())
                 {
                     // Non-2xx statuses, timeouts and any exception all return null, which callers
@@ -178,7 +178,7 @@ namespace TeldaLio.Net
             req.Headers.TryAddWithoutValidation("X-Device-Language", DeviceInfo.Language().StartsWith("zh") ? "zh" : "en");
             req.Headers.TryAddWithoutValidation("X-Platform", "windows");
             // UTF-8 编码，对齐 Kotlin URLEncoder.encode(model, "UTF-8")
-            req.Headers.TryAddWithoutValidation("X-Device-Model", System.Uri.EscapeDataString(DeviceInfo.DeviceModel()));
+            req.Headers.TryAddWithoutValidation("X-Device-Model", Uri.EscapeDataString(DeviceInfo.DeviceModel()));
             // 对齐手机端 BuildConfig.VERSION_NAME
             req.Headers.TryAddWithoutValidation("X-App-Version", AppVersion.Version);
             // 登录用户携带 Bearer token（对齐手机端 ApiInterceptor）

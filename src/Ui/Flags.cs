@@ -90,7 +90,7 @@ namespace TeldaLio.Ui
                     {
                         Source = img,
                         Height = imgSize,
-                        Stretch = System.Windows.Media.Stretch.Uniform,
+                        Stretch = Stretch.Uniform,
                     },
                 };
                 outer.Child = inner;
@@ -109,7 +109,7 @@ namespace TeldaLio.Ui
         }
 
         /// <summary>A small flag image for inline use in lists (or null when unavailable).</summary>
-        public static System.Windows.FrameworkElement Inline(string countryCode, double height)
+        public static FrameworkElement Inline(string countryCode, double height)
         {
             ImageSource img = Image(countryCode);
             // Callers must handle null and lay out without a flag; there is no text fallback here.
@@ -122,7 +122,7 @@ namespace TeldaLio.Ui
                 {
                     Source = img,
                     Height = height,
-                    Stretch = System.Windows.Media.Stretch.Uniform,
+                    Stretch = Stretch.Uniform,
                 },
                 VerticalAlignment = VerticalAlignment.Center,
             };

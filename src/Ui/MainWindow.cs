@@ -79,7 +79,7 @@ namespace TeldaLio.Ui
             Title = AppVersion.Name;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             // A missing or unreadable icon file is ignored so startup never fails over the icon.
-            try { string ico = System.IO.Path.Combine(TeldaLio.App.Paths.InstallDir(), "app.ico"); if (System.IO.File.Exists(ico)) Icon = System.Windows.Media.Imaging.BitmapFrame.Create(new Uri(ico)); } catch { }
+            try { string ico = System.IO.Path.Combine(Paths.InstallDir(), "app.ico"); if (System.IO.File.Exists(ico)) Icon = BitmapFrame.Create(new Uri(ico)); } catch { }
 
             _toastText = Fonts.Regular("", 14, Theme.WhiteBrush);
             _home = new HomeView(this);
@@ -116,7 +116,7 @@ namespace TeldaLio.Ui
             try
             {
                 _tray = new System.Windows.Forms.NotifyIcon();
-                try { string ico = System.IO.Path.Combine(TeldaLio.App.Paths.InstallDir(), "app.ico"); if (System.IO.File.Exists(ico)) _tray.Icon = new System.Drawing.Icon(ico); } catch { }
+                try { string ico = System.IO.Path.Combine(Paths.InstallDir(), "app.ico"); if (System.IO.File.Exists(ico)) _tray.Icon = new System.Drawing.Icon(ico); } catch { }
                 _tray.Text = AppVersion.Name;
                 _tray.Visible = true;
                 var menu = new System.Windows.Forms.ContextMenuStrip();

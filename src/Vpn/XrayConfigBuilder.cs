@@ -62,7 +62,7 @@ namespace TeldaLio.Vpn {
 
         private static string BuildDns() {
             DnsOption opt = DnsManager.Selected();
-            if ((object)opt == (object)DnsManager.System || string.IsNullOrEmpty(opt.Primary)) return null;
+            if (opt == DnsManager.System || string.IsNullOrEmpty(opt.Primary)) return null;
             StringBuilder sb = new StringBuilder();
             sb.Append(@"{""servers"":[").Append(Json.Encode(opt.Primary));
             if (!string.IsNullOrEmpty(opt.Secondary)) sb.Append(',').Append(Json.Encode(opt.Secondary));

@@ -201,7 +201,7 @@ public class PlansView : ViewBase
         g.Children.Add(check);
 
         StackPanel nameCol = new StackPanel { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-        StackPanel nameLine = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        StackPanel nameLine = new StackPanel { Orientation = Orientation.Horizontal };
         nameLine.Children.Add(Fonts.Heavy(PlanName(p), 16, Theme.InkBrush));
         // Text from the plan's own badge wins. A trial plan with no badge gets the generic trial
         // label.
@@ -255,7 +255,7 @@ public class PlansView : ViewBase
             string text = j.Str("");
             // Blank feature entries are skipped so no empty check rows appear.
             if (string.IsNullOrEmpty(text)) continue;
-            StackPanel row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 6) };
+            StackPanel row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 6) };
             Border ck = new Border
             {
                 Width = 22, Height = 22, CornerRadius = new CornerRadius(11), Background = Theme.SoftBrush,
