@@ -283,13 +283,13 @@ namespace TeldaLio.Ui
             for (int i = 0; i < 4; i++) g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
             string iconHome = "M12 1L3 5v6c0 5.55 3.84 10.74 9 12 5.16-1.26 9-6.45 9-12V5l-9-4zm0 10.99h7c-.53 4.12-3.28 7.79-7 8.94V12H5V6.3l7-3.11v8.8z";
-            string iconScan = "M5.5 3 H18.5 L22 9 L12 21.5 L2 9 Z M2 9 H22 M8.5 3 L11 9 M15.5 3 L13 9 M12 9 L12 21.5";
+            string iconDiamond = "M5.5 3 H18.5 L22 9 L12 21.5 L2 9 Z M2 9 H22 M8.5 3 L11 9 M15.5 3 L13 9 M12 9 L12 21.5";
             string iconGroup = "M16 11c1.66 0 2.99-1.34 2.99-3S17.66 5 16 5c-1.66 0-3 1.34-3 3s1.34 3 3 3zm-8 0c1.66 0 2.99-1.34 2.99-3S9.66 5 8 5C6.34 5 5 6.34 5 8s1.34 3 3 3zm0 2c-2.33 0-7 1.17-7 3.5V19h14v-2.5c0-2.33-4.67-3.5-7-3.5zm8 0c-.29 0-.62.02-.97.05 1.16.84 1.97 1.97 1.97 3.45V19h6v-2.5c0-2.33-4.67-3.5-7-3.5z";
             string iconUser = "M12 12c2.21 0 4-1.79 4-4s-1.79-4-4-4-4 1.79-4 4 1.79 4 4 4zm0-6c1.1 0 2 .9 2 2s-.9 2-2 2-2-.9-2-2 .9-2 2-2zm0 8c-2.67 0-8 1.34-8 4v2h16v-2c0-2.66-5.33-4-8-4zm-6 4c.22-.72 3.31-2 6-2 2.7 0 5.8 1.29 6 2H6z";
 
             AddTab(g, 0, Tab.Home, iconHome, "tab_connect");
             AddTab(g, 1, Tab.Invite, iconGroup, "tab_invite");
-            AddTab(g, 2, Tab.Plans, iconScan, "tab_plans");
+            AddTab(g, 2, Tab.Plans, iconDiamond, "tab_plans");
             AddTab(g, 3, Tab.Account, iconUser, "tab_account");
 
             bar.Child = g;
