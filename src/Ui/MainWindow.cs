@@ -60,6 +60,9 @@ namespace TeldaLio.Ui
 
         System.Windows.Forms.NotifyIcon _tray;
 
+        /// <summary>Window and tray icon, shipped beside the program.</summary>
+        static readonly string IconFile = System.IO.Path.Combine(Paths.InstallDir(), "app.ico");
+
         /// <summary>
         /// Construction order matters: the views take this window in their constructors, BuildShell
         /// fills _tabItems before ShowTab styles them, and Bootstrap starts network work only once
@@ -79,7 +82,7 @@ namespace TeldaLio.Ui
             Title = AppVersion.Name;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             // A missing or unreadable icon file is ignored so startup never fails over the icon.
-            try { string ico = System.IO.Path.Combine(Paths.InstallDir(), "app.ico"); if (System.IO.File.Exists(ico)) Icon = BitmapFrame.Create(new Uri(ico)); } catch { }
+            try { if (System.IO.File.Exists(IconFile)) Icon = BitmapFrame.Create(new Uri(IconFile)); } catch { }
 
             _toastText = Fonts.Regular("", 14, Theme.WhiteBrush);
             _home = new HomeView(this);
@@ -116,7 +119,7 @@ namespace TeldaLio.Ui
             try
             {
                 _tray = new System.Windows.Forms.NotifyIcon();
-                try { string ico = System.IO.Path.Combine(Paths.InstallDir(), "app.ico"); if (System.IO.File.Exists(ico)) _tray.Icon = new System.Drawing.Icon(ico); } catch { }
+                try { if (System.IO.File.Exists(IconFile)) _tray.Icon = new System.Drawing.Icon(IconFile); } catch { }
                 _tray.Text = AppVersion.Name;
                 _tray.Visible = true;
                 var menu = new System.Windows.Forms.ContextMenuStrip();
